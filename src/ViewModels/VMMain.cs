@@ -195,7 +195,7 @@ namespace PERSP.ViewModels
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message, Utils.GetStringResource("MessError"), MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(e.Message, Utils.GetStringResource("StrMessError"), MessageBoxButton.OK, MessageBoxImage.Hand);
                 // On error the list is emptied, placeholder included.
                 CarTypeInfos?.Clear();
             }
@@ -1011,7 +1011,7 @@ namespace PERSP.ViewModels
             }))
             {
                 this.IsWriting = false;
-                Utils.ShowDispatcherMessage(Utils.GetStringResource("StrMessReadREVFailed"), Utils.GetStringResource("MessError"), MessageBoxButton.OK, MessageBoxImage.Hand);
+                Utils.ShowDispatcherMessage(Utils.GetStringResource("StrMessReadREVFailed"), Utils.GetStringResource("StrMessError"), MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             return isSucceed;
         }
