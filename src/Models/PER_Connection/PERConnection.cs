@@ -857,13 +857,14 @@ namespace PERSP.Models.PER_Connection
                     // The device must report length = requestSize + 1 so that the checksum falls
                     // in the buffer's last byte. Example: requestSize 1024 needs length 1025.
                     lenght = (((int)response[1]) << 8) | response[2];
-                    checkSum += checkSumCalculate(response, 0, 3);
+                    checkSum = checkSumCalculate(response, 0, 3);
 
                     if (receive(response, 0, lenght))
                     {
                         checkSum += checkSumCalculate(response, 0, lenght - 1);
                         if (checkSum == response[response.Length - 1])
                         {
+                            memory.Seek(memoryAddress, SeekOrigin.Begin);
                             memory.Write(response, 0, response.Length - 1);
                             // A read counts only when the device CRC of the range equals the CRC
                             // of the bytes just stored.
