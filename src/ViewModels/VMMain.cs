@@ -660,11 +660,11 @@ namespace PERSP.ViewModels
         public ICommand WriteCommand { get; set; }
 
         /// <summary>
-        /// Needs a selected map and no status read running.
+        /// Needs a selected map and no status read or write running.
         /// </summary>
         private bool canWrite()
         {
-            return SelectedMapInfo != null && !IsReadStatus;
+            return SelectedMapInfo != null && !IsReadStatus && !IsWriting;
         }
 
         /// <summary>
