@@ -12,7 +12,7 @@ namespace PERSP.Themes
     /// </summary>
     class PasswordTextBox : TextBox
     {
-        private static EventHandler canExecuteChangedHandler;
+        private EventHandler canExecuteChangedHandler;
 
         public PasswordTextBox()
         {
@@ -48,10 +48,10 @@ namespace PERSP.Themes
 
         public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register("MinValue", typeof(int), typeof(PasswordTextBox), new PropertyMetadata(0));
         public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register("MaxValue", typeof(int), typeof(PasswordTextBox), new PropertyMetadata(9));
-        public static readonly DependencyProperty DataProperty = DependencyProperty.Register("Data", typeof(int), typeof(PasswordTextBox), new PropertyMetadata(0));
+        public static readonly DependencyProperty DataProperty = DependencyProperty.Register("Data", typeof(int), typeof(PasswordTextBox), new PropertyMetadata(0, isShowPasswordPropertyChangedCallBack));
         /// <summary>
-        /// Changing IsShowPassword redraws Text at once, so toggling it reveals or masks the
-        /// current Data.
+        /// Changing IsShowPassword or Data redraws Text at once, so toggling IsShowPassword reveals
+        /// or masks the current Data, and a new Data shows at once.
         /// </summary>
         public static readonly DependencyProperty IsShowPasswordProperty = DependencyProperty.Register("IsShowPassword", typeof(Boolean), typeof(PasswordTextBox), new PropertyMetadata(false, isShowPasswordPropertyChangedCallBack));
 
@@ -98,6 +98,8 @@ namespace PERSP.Themes
                     showHidePassword(this);
                     // Places the caret after the one character just drawn.
                     Select(1, 0);
+                    // Text already holds the digit, so the base must not insert it again.
+                    e.Handled = true;
                 }
             }
             base.OnTextInput(e);
@@ -171,8 +173,8 @@ namespace PERSP.Themes
 
         private void AddCommand(ICommand oldCommand, ICommand newCommand)
         {
-            // This field is static, so it holds only the delegate of the instance most recently
-            // hooked.
+            // Each instance holds its own delegate, because a command may keep its handlers only
+            // weakly.
             canExecuteChangedHandler = new EventHandler(CanExcuteChanged);
             if (newCommand != null)
             {
