@@ -707,8 +707,8 @@ namespace PERSP.ViewModels
                         }
                         this.wroteSize = 0;
                         int mapAddress;
-                        int mapsize;
-                        int mapPageSize;
+                        int mapDataAddress;
+                        int mapDataSize;
                         if (string.IsNullOrEmpty(this.selectedCarTypeInfo.SoftVersionInData))
                         {
                             // Version 1.1 packages hold fixed 8624-byte map records after the
@@ -716,18 +716,18 @@ namespace PERSP.ViewModels
                             // record header, and its length is the int at record offset 428. For
                             // ID 2 the record starts at 8800 and the data at 9232.
                             mapAddress = metaDataCartypeSize + (SelectedMapInfo.ID - 1) * 8624;
-                            mapsize = mapAddress + metaDataMapSize;
-                            mapPageSize = Utils.GetInt(spdMemory, mapAddress + 428);
+                            mapDataAddress = mapAddress + metaDataMapSize;
+                            mapDataSize = Utils.GetInt(spdMemory, mapAddress + 428);
                         }
                         else
                         {
-                            // In version 1.2, mapsize holds the file offset of the compressed data
-                            // and mapPageSize its length, both taken from the map record.
-                            mapsize = this.selectedMapInfo.MapDataAddress;
-                            mapPageSize = this.selectedMapInfo.MapDataSize;
+                            // In version 1.2, the file offset of the compressed data and its length
+                            // are both taken from the map record.
+                            mapDataAddress = this.selectedMapInfo.MapDataAddress;
+                            mapDataSize = this.selectedMapInfo.MapDataSize;
                         }
 
-                        using (MemoryStream mapMemory = Utils.CutMemory(spdMemory, mapsize, mapPageSize))
+                        using (MemoryStream mapMemory = Utils.CutMemory(spdMemory, mapDataAddress, mapDataSize))
                         using (MemoryStream writeMemory = Utils.Decompress(mapMemory))
                         {
                             // The decompressed image maps onto the unit's addresses shifted by
