@@ -56,7 +56,7 @@ namespace PERSP.Models.PER_Connection
                     // A valid reply starts with 0x2A, carries the CRC big-endian in bytes 7 to 10,
                     // and has its checksum over bytes 0 to 10 in byte 11.
                     if(checkResponseCRCCommand(response) && checkSumCalculate(response,0,11) == response[11])
-                        return (uint)((((uint)response[7]) << 24) | ((uint)response[8] << 16) | ((uint)response[9] << 8) | response[10]);
+                        return ((uint)response[7] << 24) | ((uint)response[8] << 16) | ((uint)response[9] << 8) | response[10];
                 }
             }
             return null;
@@ -141,7 +141,7 @@ namespace PERSP.Models.PER_Connection
                 {
                     try
                     {
-                        if (SerialPort.GetPortNames().Contains<string>(PEPort.PortName))
+                        if (SerialPort.GetPortNames().Contains(PEPort.PortName))
                             PEPort.Open();
                     }
                     catch (Exception)
@@ -417,7 +417,7 @@ namespace PERSP.Models.PER_Connection
         /// </summary>
         static int normalizeData(int data)
         {
-            return data & 65280; // ff00
+            return data & 0xFF00;
         }
 
         void setPort(string portName)
@@ -713,10 +713,10 @@ namespace PERSP.Models.PER_Connection
             request[2] = 0x07;
             request[3] = 0x9F;
             request[4] = (byte)(isProtect ? 1 : 0);
-            request[5] = (byte)keys[0];
-            request[6] = (byte)keys[1];
-            request[7] = (byte)keys[2];
-            request[8] = (byte)keys[3];
+            request[5] = keys[0];
+            request[6] = keys[1];
+            request[7] = keys[2];
+            request[8] = keys[3];
             request[9] = checkSumCalculate(request, 0, 9);
 
             if (send(request, 0, 10) && receive(response, 0, 3))
@@ -856,7 +856,7 @@ namespace PERSP.Models.PER_Connection
                 {
                     // The device must report length = requestSize + 1 so that the checksum falls
                     // in the buffer's last byte. Example: requestSize 1024 needs length 1025.
-                    lenght = (((int)response[1]) << 8) | response[2];
+                    lenght = (response[1] << 8) | response[2];
                     checkSum = checkSumCalculate(response, 0, 3);
 
                     if (receive(response, 0, lenght))
